@@ -128,7 +128,7 @@ namespace Galrarix.Net
 
         public static void SendToServer(MsgType msgType, string extra, Action success = null)
         {
-            var packet = new MsgPacket(0);
+            var packet = new MsgPacket(0L);
             packet.Channel = ChannelType.普通;
             packet.Type = msgType;
             packet.SendID = MsgConfig.MyID;

@@ -102,7 +102,8 @@ namespace Galrarix.Net.Sockets
             uint IOC_IN = 0x80000000;
             uint IOC_VENDOR = 0x18000000;
             uint nn = IOC_IN | IOC_VENDOR | 12u;
-            udp.Client.IOControl((int)nn, new byte[] { Convert.ToByte(false) }, null);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                udp.Client.IOControl((int)nn, new byte[] { Convert.ToByte(false) }, null);
         }
 
         public FileUDP(long msgId, int targetUserId, IPEndPoint targetEp) : this()
