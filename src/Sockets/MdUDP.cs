@@ -186,7 +186,7 @@ namespace Galrarix.Net.Sockets
 
         private void DealWithBroadcast(MsgPacket simplePacket, IPEndPoint remoteEP, Boolean NeedCallback = true)
         {
-            if (simplePacket.ID == this.LocalBroadcastID)
+            if (NeedCallback && simplePacket.ID == this.LocalBroadcastID)
             {
                 MsgConfig.LocalIPEndPoint = remoteEP;
                 return;
