@@ -66,7 +66,7 @@ namespace Galrarix.Net
             else if (packet.Type == MsgType.CancelFile)
             {
                 var fileUdp = FileUDP.Queue[packet.ID] as FileUDP;
-                if (fileUdp != null)
+                if (fileUdp != null && fileUdp.FileProgressEventProperty != null)
                 {
                     fileUdp.RaiseFileProgressEvent(-1, null);
                     return;
