@@ -1,11 +1,14 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 
 namespace Galrarix.Net
 {
     /// <summary>
-    /// 消息服务器客户端，经 HTTP 访问 MsgConfig.ServerIPEndPoint
+    /// 消息服务器客户端，经 HTTP 访问 MsgConfig.ServerIPEndPoint。
+    /// 请求在调用线程上同步完成，不占用线程池：文件接收在线程池线程上、持锁时调用它。
     /// </summary>
     public static class CometUtility
     {
@@ -22,7 +25,7 @@ namespace Galrarix.Net
         /// </summary>
         public static string InvokeSendMessage(MsgPacket packet, int timeout = 10000)
         {
-            return Post("send", packet, timeout) ?? MsgSrv.R_ERROR;
+            return Post(ServerUri("send"), packet.ToBytes(), timeout) ?? MsgSrv.R_ERROR;
         }
 
         /// <summary>
@@ -30,34 +33,36 @@ namespace Galrarix.Net
         /// </summary>
         public static string InvokeWaitMessage(MsgPacket packet, int timeout)
         {
-            return Post("wait?timeout=" + timeout, packet, timeout) ?? string.Empty;
+            return Post(ServerUri("wait?timeout=" + timeout), packet.ToBytes(), timeout) ?? string.Empty;
         }
 
         public static void UploadSmallFile(string url, string filePath, Action completed)
         {
-            using (var client = new WebClient())
-            {
-                client.UploadData(url, File.ReadAllBytes(filePath));
-            }
+            if (Post(new Uri(url), File.ReadAllBytes(filePath), 30000) != MsgSrv.R_OK)
+                throw new WebException("小文件上传失败！");
             completed();
         }
 
-        private static string Post(string path, MsgPacket packet, int timeout)
+        private static Uri ServerUri(string path)
+        {
+            return new Uri("http://" + MsgConfig.ServerIPEndPoint + "/" + path);
+        }
+
+        private static string Post(Uri uri, byte[] datas, int timeout)
         {
             try
             {
-                var request = WebRequest.Create("http://" + MsgConfig.ServerIPEndPoint + "/" + path);
-                request.Method = "POST";
-                request.Timeout = timeout;
-                var datas = packet.ToBytes();
-                using (var stream = request.GetRequestStream())
+                using (var client = new TcpClient())
                 {
+                    client.SendTimeout = client.ReceiveTimeout = timeout;
+                    client.Connect(uri.Host, uri.Port);
+                    var stream = client.GetStream();
+                    var head = Encoding.ASCII.GetBytes("POST " + uri.PathAndQuery + " HTTP/1.0\r\nHost: " + uri.Authority + "\r\nContent-Length: " + datas.Length + "\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
                     stream.Write(datas, 0, datas.Length);
-                }
-                using (var response = request.GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                {
-                    return reader.ReadToEnd();
+                    var response = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+                    if (response.Split(' ')[1] != "200") return null;
+                    return response.Substring(response.IndexOf("\r\n\r\n") + 4);
                 }
             }
             catch (Exception)
