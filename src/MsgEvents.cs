@@ -71,6 +71,7 @@ namespace Galrarix.Net
                     fileUdp.RaiseFileProgressEvent(-1, null);
                     return;
                 }
+                if (fileUdp != null) fileUdp.Close();
             }
             RaiseReceiveMessageEvent(packet);
         }

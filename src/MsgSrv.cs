@@ -356,6 +356,7 @@ namespace Galrarix.Net
             var fileUdp = FileUDP.Queue[msgid] as FileUDP;
             if (fileUdp == null) return;
             fileUdp.RaiseFileProgressEvent(-2, null);
+            fileUdp.Close();
 
             Task.Factory.StartNew(() =>
             {

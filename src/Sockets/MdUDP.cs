@@ -324,6 +324,7 @@ namespace Galrarix.Net.Sockets
                 }
                 else
                 {
+                    file.Close();
                     MsgEvents.RaiseReceiveMessageEvent(sourcePacket);
                 }
             }
