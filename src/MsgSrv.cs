@@ -321,10 +321,10 @@ namespace Galrarix.Net
 
             if (recvUdp.IsLan)
             {
-                recvUdp.StartRecvDataService();
                 if (recvUdp.SendWaitBack(packet, recvUdp.TargetEP))
                 {
                     recvUdp.FileProgressEventProperty = progressEvent;
+                    recvUdp.StartRecvDataService();
                 }
                 else
                 {

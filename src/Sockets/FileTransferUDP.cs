@@ -22,9 +22,11 @@ namespace Galrarix.Net.Sockets
         public FileProgressEventHandler FileProgressEventProperty;
         public void RaiseFileProgressEvent(int bytePerSecond, string errorMessage)
         {
-            if (FileProgressEventProperty != null)
+            var handler = FileProgressEventProperty;
+            var transLength = TransLength;
+            if (handler != null)
             {
-                FileProgressEventProperty.BeginInvoke(MsgID, bytePerSecond, TransLength, TotalLength, errorMessage, null, null);
+                handler.BeginInvoke(MsgID, bytePerSecond, transLength, TotalLength, errorMessage, null, null);
                 if (errorMessage != null)
                 {
                     this.LastError = errorMessage;
@@ -35,7 +37,7 @@ namespace Galrarix.Net.Sockets
                     Close();
                     FileProgressEventProperty = null;
                 }
-                else if (TransLength == TotalLength)
+                else if (transLength == TotalLength)
                 {
                     FileProgressEventProperty = null;
                 }
@@ -472,6 +474,7 @@ namespace Galrarix.Net.Sockets
                         CometUtility.InvokeWaitMessage(packet, 5);
                     }
                     Close();
+                    RaiseFileProgressEvent(0, null);
                 }
             }
         }
