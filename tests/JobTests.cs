@@ -59,7 +59,8 @@ namespace Galrarix.Net.Tests
             using (var b = net.StartPeer("B", 0))
             {
                 Assert.True(b.Id < 0);
-                b.Lines.Take(line => line == "online " + Network.A + " 10.98.1.2:7100");
+                // A 的 BroadcaseBack 应答即告知 A 在线，不等 A 下一次（10 s 一次的）广播
+                b.Lines.Take(line => line == "online " + Network.A + " 10.98.1.2:7100", 3);
                 Assert.Equal(new IPEndPoint(IPAddress.Parse("10.98.1.2"), 7100), MsgConfig.LocalIPEndPoint);
             }
         }
@@ -105,6 +106,7 @@ namespace Galrarix.Net.Tests
             using (var b = net.StartPeer("B", 0))
             {
                 var path = net.NewFile(1350 * 150 + 77);
+                var reader = File.OpenRead(path); // 另一读者打开着的文件也能发送
                 var progress = new Events<long[]>();
                 var msgId = MsgSrv.SendFileSendNotice(path, b.Id, Into(progress));
                 Assert.True(MsgSrv.IsFileTransmission);
@@ -113,6 +115,7 @@ namespace Galrarix.Net.Tests
                 progress.Take(p => p[2] == p[3] && p[3] == 1350 * 150 + 77);
                 b.Lines.Take(line => line.StartsWith("progress " + msgId + " ") && line.Contains(" 202577/202577 "));
                 SameFile(path, path + ".copy");
+                reader.Close();
 
                 var small = net.NewFile(100);
                 b.Send("send 11 " + small);

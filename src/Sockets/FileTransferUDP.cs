@@ -540,7 +540,7 @@ namespace Galrarix.Net.Sockets
                 PageArray = new byte[Convert.ToInt32(Math.Ceiling(TotalLength / (double)BLOCK_LENGTH))];
                 MinIndex = 0;
                 MaxIndex = PageArray.Length - 1;
-                fileStream = new FileStream(FilePath, FileMode.Open);
+                fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
                 this.RunSendFileContent();
                 this.BeginFileTransProgress();
             }
