@@ -254,7 +254,7 @@ namespace Galrarix.Net.Sockets
 
         }
 
-        Hashtable msgList = new Hashtable();
+        Hashtable msgList = Hashtable.Synchronized(new Hashtable());
 
         public string SendMessage(MsgPacket packet, IPEndPoint targetEp)
         {
@@ -273,6 +273,7 @@ namespace Galrarix.Net.Sockets
                 }
             }
 
+            this.msgList.Remove(packet.ID);
             return "[0]";
         }
          
