@@ -7,7 +7,7 @@ namespace Galrarix.Net
 {
     public static class LanUserQueue
     {
-        static readonly Hashtable LanUserList = new Hashtable();
+        static readonly Hashtable LanUserList = Hashtable.Synchronized(new Hashtable());
         public static bool Add(int userId, IPEndPoint remoteEP)
         {
             var exitedUser = LanUserList[userId] as LanUser;
