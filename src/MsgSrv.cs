@@ -182,6 +182,10 @@ namespace Galrarix.Net
                 }
                 catch (Exception ex)
                 {
+                    if (completed != null)
+                    {
+                        completed.BeginInvoke(R_ERROR, null, null);
+                    }
                 }
             });
             return packet.ID;
