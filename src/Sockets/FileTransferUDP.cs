@@ -452,6 +452,7 @@ namespace Galrarix.Net.Sockets
                 fileStream.Write(datas, 19, length);
                 if (TransLength >= TotalLength)
                 {
+                    fileStream.Flush();
                     TransLength = TotalLength;
                     IsCompleted = true;
                     var packet = new MsgPacket(MsgID)
