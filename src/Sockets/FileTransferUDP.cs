@@ -527,6 +527,7 @@ namespace Galrarix.Net.Sockets
         private int MinIndex;
         private int MaxIndex;
         private bool IsStartSending = false;
+        private readonly Object beginsend_lock = new Object();
 
         private FileStream fileStream = null;
 
@@ -535,15 +536,18 @@ namespace Galrarix.Net.Sockets
             //回馈数据接收完成
             SendCallback(packet, remoteEP);
             TargetEP = remoteEP;
-            if (!IsStartSending)
+            lock (beginsend_lock)
             {
-                IsStartSending = true;
-                PageArray = new byte[Convert.ToInt32(Math.Ceiling(TotalLength / (double)BLOCK_LENGTH))];
-                MinIndex = 0;
-                MaxIndex = PageArray.Length - 1;
-                fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-                this.RunSendFileContent();
-                this.BeginFileTransProgress();
+                if (!IsStartSending)
+                {
+                    IsStartSending = true;
+                    PageArray = new byte[Convert.ToInt32(Math.Ceiling(TotalLength / (double)BLOCK_LENGTH))];
+                    MinIndex = 0;
+                    MaxIndex = PageArray.Length - 1;
+                    fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+                    this.RunSendFileContent();
+                    this.BeginFileTransProgress();
+                }
             }
         }
 
