@@ -376,8 +376,14 @@ namespace Galrarix.Net.Sockets
             {
                 if (fileStream != null)
                 {
-                    fileStream.Flush();
-                    fileStream.Close();
+                    try
+                    {
+                        fileStream.Flush();
+                    }
+                    finally
+                    {
+                        fileStream.Close();
+                    }
                 }
             }
             catch (Exception ex)
