@@ -59,7 +59,7 @@ namespace Galrarix.Net.Tests
             using (var b = net.StartPeer("B", 0))
             {
                 Assert.True(b.Id < 0);
-                // A 的 BroadcaseBack 应答即告知 A 在线，不等 A 下一次（10 s 一次的）广播
+                // A's answer to B's broadcast tells B at once, without waiting for A's next broadcast (every 10 s)
                 b.Lines.Take(line => line == "online " + Network.A + " 10.98.1.2:7100", 3);
                 Assert.Equal(new IPEndPoint(IPAddress.Parse("10.98.1.2"), 7100), MsgConfig.LocalIPEndPoint);
             }
@@ -106,7 +106,7 @@ namespace Galrarix.Net.Tests
             using (var b = net.StartPeer("B", 0))
             {
                 var path = net.NewFile(1350 * 150 + 77);
-                var reader = File.OpenRead(path); // 另一读者打开着的文件也能发送
+                var reader = File.OpenRead(path); // a file that another reader holds open is sent too
                 var progress = new Events<long[]>();
                 var msgId = MsgSrv.SendFileSendNotice(path, b.Id, Into(progress));
                 Assert.True(MsgSrv.IsFileTransmission);
