@@ -103,9 +103,9 @@ namespace Galrarix.Net.Sockets
             udp.Client.ReceiveTimeout = 200;
             uint IOC_IN = 0x80000000;
             uint IOC_VENDOR = 0x18000000;
-            uint nn = IOC_IN | IOC_VENDOR | 12u;
+            uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12u;
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                udp.Client.IOControl((int)nn, new byte[] { Convert.ToByte(false) }, null);
+                udp.Client.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
         }
 
         public FileUDP(long msgId, int targetUserId, IPEndPoint targetEp) : this()
@@ -218,8 +218,8 @@ namespace Galrarix.Net.Sockets
                 {
                     udp.Send(datas, datas.Length, endPoint);
                     var recvDatas = udp.Receive(ref ep);
-                    var recvated = MsgPacket.ToSimplePacket(recvDatas);
-                    if (recvated != null && recvated.ID == sourceMsgID)
+                    var received = MsgPacket.ToSimplePacket(recvDatas);
+                    if (received != null && received.ID == sourceMsgID)
                     {
                         return true;
                     }
