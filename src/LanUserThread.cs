@@ -10,11 +10,11 @@ namespace Galrarix.Net
         static readonly Hashtable LanUserList = Hashtable.Synchronized(new Hashtable());
         public static bool Add(int userId, IPEndPoint remoteEP)
         {
-            var exitedUser = LanUserList[userId] as LanUser;
-            if (exitedUser != null)
+            var existingUser = LanUserList[userId] as LanUser;
+            if (existingUser != null)
             {
-                exitedUser.EndPoint = remoteEP;
-                exitedUser.LastTime = DateTime.Now;
+                existingUser.EndPoint = remoteEP;
+                existingUser.LastTime = DateTime.Now;
                 return false;
             }
             else

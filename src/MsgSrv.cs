@@ -39,7 +39,7 @@ namespace Galrarix.Net
 
         public static void StartNetworkMessageServiceInternal()
         {
-            var completd = new NetMessageCompletedHandler(MsgEvents.InvokeJsReceiveMessage);
+            var completed = new NetMessageCompletedHandler(MsgEvents.InvokeJsReceiveMessage);
             var packet = new MsgPacket();
             packet.Channel = ChannelType.普通;
             packet.Type = MsgType.连接成功;
@@ -57,7 +57,7 @@ namespace Galrarix.Net
                 }
                 if (!string.IsNullOrEmpty(response))
                 {
-                    completd.BeginInvoke(response, null, null);
+                    completed.BeginInvoke(response, null, null);
                     Thread.Sleep(500);
                 }
                 else

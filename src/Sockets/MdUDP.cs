@@ -108,10 +108,10 @@ namespace Galrarix.Net.Sockets
                     this.DealWithBroadcastOffline(simplePacket, remoteEP);
                     break;
                 case MsgType.FileSend:
-                    this.DealWidthFileSendNotice(simplePacket, remoteEP);
+                    this.DealWithFileSendNotice(simplePacket, remoteEP);
                     break;
                 case MsgType.FileCancel:
-                    this.DealWidthFileTransCacelled(simplePacket, remoteEP);
+                    this.DealWithFileTransCancelled(simplePacket, remoteEP);
                     break;
                 case MsgType.Back:
                     if (this.msgList.ContainsKey(simplePacket.ID))
@@ -294,7 +294,7 @@ namespace Galrarix.Net.Sockets
 
 
 
-        private void DealWidthFileSendNotice(MsgPacket sourcePacket, IPEndPoint remoteEP)
+        private void DealWithFileSendNotice(MsgPacket sourcePacket, IPEndPoint remoteEP)
         {
             this.SendCallback(sourcePacket, remoteEP, MsgType.Back);
 
@@ -308,7 +308,7 @@ namespace Galrarix.Net.Sockets
 
         }
 
-        private void DealWidthFileTransCacelled(MsgPacket sourcePacket, IPEndPoint remoteEP)
+        private void DealWithFileTransCancelled(MsgPacket sourcePacket, IPEndPoint remoteEP)
         {
             this.SendCallback(sourcePacket, remoteEP, MsgType.Back);
 
