@@ -10,7 +10,7 @@ namespace Galrarix.Net
     {
         private const byte Head = 0xA5;
         private const byte Tail = 0x5A;
-        private const int HeadLength = 19;
+        internal const int HeadLength = 19;
 
         public long ID { get; set; }
 

@@ -454,8 +454,8 @@ namespace Galrarix.Net.Sockets
 
                 int length = datas.Length - 20 - 4;
                 TransLength += length;
-                fileStream.Position = index * (long)BLOCK_LENGTH;
-                fileStream.Write(datas, 19, length);
+                fileStream.Position = index * BLOCK_LENGTH;
+                fileStream.Write(datas, MsgPacket.HeadLength, length);
                 if (TransLength >= TotalLength)
                 {
                     fileStream.Flush();

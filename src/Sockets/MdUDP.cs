@@ -269,12 +269,12 @@ namespace Galrarix.Net.Sockets
                 if ((bool)this.msgList[packet.ID])
                 {
                     this.msgList.Remove(packet.ID);
-                    return "[1]";
+                    return MsgSrv.R_OK;
                 }
             }
 
             this.msgList.Remove(packet.ID);
-            return "[0]";
+            return MsgSrv.R_ERROR;
         }
          
         readonly object receive_msg_lock = new object();
