@@ -35,31 +35,31 @@ namespace Galrarix.Net.Example
             while ((line = Console.ReadLine()) != null)
             {
                 var command = line.Split(' ')[0];
-                var w = line.Split(new[] { ' ' }, command == "broadcast" ? 2 : command == "small" ? 4 : 3);
+                var words = line.Split(new[] { ' ' }, command == "broadcast" ? 2 : command == "small" ? 4 : 3);
                 try
                 {
                     switch (command)
                     {
                         case "text":
-                            MsgSrv.SendText(w[2], int.Parse(w[1]), answer => Console.WriteLine("completed " + answer));
+                            MsgSrv.SendText(words[2], int.Parse(words[1]), answer => Console.WriteLine("completed " + answer));
                             break;
                         case "broadcast":
-                            MsgSrv.SendBroadcast(MsgType.发送文本, w[1]);
+                            MsgSrv.SendBroadcast(MsgType.发送文本, words[1]);
                             break;
                         case "server":
-                            MsgSrv.SendToServer((MsgType)Enum.Parse(typeof(MsgType), w[1]), w.Length > 2 ? w[2] : null, () => Console.WriteLine("server " + MsgSrv.R_OK));
+                            MsgSrv.SendToServer((MsgType)Enum.Parse(typeof(MsgType), words[1]), words.Length > 2 ? words[2] : null, () => Console.WriteLine("server " + MsgSrv.R_OK));
                             break;
                         case "send":
-                            Console.WriteLine("sending " + MsgSrv.SendFileSendNotice(w[2], int.Parse(w[1]), Progress));
+                            Console.WriteLine("sending " + MsgSrv.SendFileSendNotice(words[2], int.Parse(words[1]), Progress));
                             break;
                         case "accept":
-                            MsgSrv.SendFileStartReceNotice(long.Parse(w[1]), w[2], Progress);
+                            MsgSrv.SendFileStartReceNotice(long.Parse(words[1]), words[2], Progress);
                             break;
                         case "cancel":
-                            MsgSrv.CancelFileTrans(long.Parse(w[1]), true);
+                            MsgSrv.CancelFileTrans(long.Parse(words[1]), true);
                             break;
                         case "small":
-                            MsgSrv.SendSmallFileCompleteNotice(w[3], w[2], int.Parse(w[1]), Progress);
+                            MsgSrv.SendSmallFileCompleteNotice(words[3], words[2], int.Parse(words[1]), Progress);
                             break;
                         case "quit":
                             var closed = new ManualResetEvent(false);
