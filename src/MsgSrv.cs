@@ -77,7 +77,7 @@ namespace Galrarix.Net
                 CloseLanMessageServer(success);
                 CloseNetworkMessageService(success);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -180,7 +180,7 @@ namespace Galrarix.Net
                         completed.BeginInvoke(response, null, null);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     if (completed != null)
                     {
@@ -237,7 +237,7 @@ namespace Galrarix.Net
                         packet.Content = Encoding.UTF8.GetBytes(fileAliasKey);
                         CometUtility.InvokeSendMessage(packet, 30000);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -381,7 +381,7 @@ namespace Galrarix.Net
                         CometUtility.InvokeSendMessage(p, 10000);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }

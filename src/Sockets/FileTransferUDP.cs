@@ -386,7 +386,7 @@ namespace Galrarix.Net.Sockets
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -424,7 +424,7 @@ namespace Galrarix.Net.Sockets
                     IsFileNeedCreated = false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 this.Close();
                 RaiseFileProgressEvent(0, "创建文件失败！");
@@ -434,7 +434,7 @@ namespace Galrarix.Net.Sockets
             {
                 this.WriteFileBuffer(simplePacket, datas, remoteEP);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 this.Close();
                 RaiseFileProgressEvent(0, "IO错误，接收被中断！");
@@ -609,7 +609,7 @@ namespace Galrarix.Net.Sockets
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 this.Close();
                 RaiseFileProgressEvent(0, "IO错误，发送被中断！");
@@ -659,7 +659,7 @@ namespace Galrarix.Net.Sockets
                     fileStream.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
